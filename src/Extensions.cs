@@ -1,0 +1,7 @@
+namespace Dratara.Infrastructure.Utils.Extensions {
+  public static class StringExtensions {
+    public static string FormatWith(this string format, params object[] args) {
+      return string.Format(format, args);
+    }
+  }
+}
