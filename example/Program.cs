@@ -36,7 +36,11 @@ namespace Dratara.Infrastructure.Communication.MC16.Notification.Example {
       client.AckReceived += (sender, ack) => Console.WriteLine(
         $"Controller ACK, transaction {ack.TransmissionTransactionId} from {ack.Source.AddressWithPort}");
 
-      client.StartListen(port);
+      var listening = client.StartListen(port);
+      if (listening.IsFaulted) {
+        Console.WriteLine($"Cannot listen on {port}: {listening.Exception.InnerException.Message}");
+        return;
+      }
       Console.WriteLine($"Listening on {port}. Press Enter to stop.");
       Console.ReadLine();
       client.Dispose();

@@ -26,11 +26,11 @@ namespace Dratara.Infrastructure.Communication.MC16.Notification {
     private CancellationTokenSource _cancellationTokenSource;
     private CancellationToken _cancellationToken;
 
-    public async void StartListen(int remotePort) {
+    public async Task StartListen(int remotePort) {
       _cancellationTokenSource = new CancellationTokenSource();
       _cancellationToken = _cancellationTokenSource.Token;
       _disposing = false;
-      UdpClient = new UdpClient(new IPEndPoint(IPAddress.Any, remotePort)) {
+      UdpClient = new UdpClient() {
         Client = {
           EnableBroadcast = true,
           ReceiveBufferSize = 1024,
@@ -43,6 +43,7 @@ namespace Dratara.Infrastructure.Communication.MC16.Notification {
         SocketOptionName.ReuseAddress, true);
       UdpClient.Client.SetSocketOption(SocketOptionLevel.Socket,
         SocketOptionName.ExclusiveAddressUse, false);
+      UdpClient.Client.Bind(new IPEndPoint(IPAddress.Any, remotePort));
 
       Logger.Info($"NotificationChannel start listening on: {remotePort}");
 
@@ -149,10 +150,11 @@ namespace Dratara.Infrastructure.Communication.MC16.Notification {
             notificationMessage.RequestSourcePort));
       }
       catch (Exception e) {
-        Logger.Trace(
+        Logger.Error(
           "To. Controller: {0}. Port: {1}. Error: {2}".FormatWith(
             notificationMessage.RequestSourceAddress,
             notificationMessage.RequestSourcePort, e.Message));
+        throw;
       }
     }
 

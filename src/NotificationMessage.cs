@@ -270,12 +270,12 @@ namespace Dratara.Infrastructure.Communication.MC16.Notification
       return _document.ToString();
     }
 
-    public bool MachineAuthorizationRequired => 
+    public bool MachineAuthorizationRequired => AuthorizationRequestFunctions.Count > 0 &&
       AuthorizationRequestFunctions[0].RequiredAuthorizationMethods.MachineAuthorization;
 
-    public bool RemoteAuthorizationRequired => 
-      AuthorizationRequestFunctions[0].RequiredAuthorizationMethods.RemoteAuthorization 
-      || AuthorizationRequestFunctions[0].RequiredAuthorizationMethods.DelayedAuthorization;
+    public bool RemoteAuthorizationRequired => AuthorizationRequestFunctions.Count > 0 &&
+      (AuthorizationRequestFunctions[0].RequiredAuthorizationMethods.RemoteAuthorization 
+      || AuthorizationRequestFunctions[0].RequiredAuthorizationMethods.DelayedAuthorization);
   }
 
   public class AuthorizationRequestFunctionParser {
@@ -500,7 +500,7 @@ namespace Dratara.Infrastructure.Communication.MC16.Notification
     event EventHandler<INotificationMessage> MessageReceived;
     event EventHandler<ControllerAckNotificationMessage> AckReceived;
 
-    void StartListen(int remotePort);
+    Task StartListen(int remotePort);
 
     void Dispose();
     Task SendAsync(ResponseNotificationMessage notificationMessage);

@@ -41,7 +41,7 @@ namespace Dratara.Infrastructure.Communication.MC16.Notification.Tests {
       using var controller = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
       var received = new TaskCompletionSource<INotificationMessage>();
       client.MessageReceived += (sender, message) => received.TrySetResult(message);
-      client.StartListen(port);
+      _ = client.StartListen(port);
 
       await Send(controller, port, RemoteVerificationRequest);
 
@@ -67,7 +67,7 @@ namespace Dratara.Infrastructure.Communication.MC16.Notification.Tests {
       using var controller = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
       var received = new TaskCompletionSource<ControllerAckNotificationMessage>();
       client.AckReceived += (sender, message) => received.TrySetResult(message);
-      client.StartListen(port);
+      _ = client.StartListen(port);
 
       await Send(controller, port, "FTY=ACK\r\nTTI=12\r\nTTN=0\r\n");
 
@@ -83,7 +83,7 @@ namespace Dratara.Infrastructure.Communication.MC16.Notification.Tests {
     public async Task GrantAndDenyAnswersReachTheRequestSource() {
       var client = new NotificationChannelClient();
       using var controller = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-      client.StartListen(FreePort());
+      _ = client.StartListen(FreePort());
       var request = new RemoteAuthorizationRequest {
         TransactionID = 7, EventTag = 10, CredentialID = 1001, LocationID = 3,
         SourceAddress = "127.0.0.1",
@@ -151,13 +151,18 @@ namespace Dratara.Infrastructure.Communication.MC16.Notification.Tests {
     }
 
     [Fact]
-    public void DisposeReleasesThePort() {
+    public async Task DisposeReleasesThePort() {
       var port = FreePort();
       var client = new NotificationChannelClient();
-      client.StartListen(port);
+      var sharing = new NotificationChannelClient();
+      var listening = client.StartListen(port);
+      Assert.False(sharing.StartListen(port).IsFaulted);
+      sharing.Dispose();
       client.Dispose();
+      Assert.Same(listening, await Task.WhenAny(listening, Task.Delay(5000)));
 
       using var rebound = new UdpClient(new IPEndPoint(IPAddress.Any, port));
+      await Assert.ThrowsAsync<SocketException>(() => new NotificationChannelClient().StartListen(port));
     }
   }
 }
