@@ -18,9 +18,8 @@ namespace Dratara.Infrastructure.Communication.MC16.Notification {
     protected UdpClient UdpClient;
 
 
-    private readonly NotificationMessageFactory
-      _notificationChannelNotificationMessageFactory =
-        new NotificationMessageFactory();
+    private readonly NotificationMessageFactory _notificationMessageFactory =
+      new NotificationMessageFactory();
 
     private bool _disposing;
     private CancellationTokenSource _cancellationTokenSource;
@@ -82,7 +81,7 @@ namespace Dratara.Infrastructure.Communication.MC16.Notification {
         var remoteIpAddressAndPort =
           new IpAddressAndPort(remoteEndPoint.ToString());
 
-        var frame = _notificationChannelNotificationMessageFactory.Create(
+        var frame = _notificationMessageFactory.Create(
           new RequestSource(remoteIpAddressAndPort.IpAddress,
             remoteIpAddressAndPort.Port), frameBytes);
         if (frame == null) {
