@@ -63,8 +63,7 @@ namespace Dratara.Infrastructure.Communication.MC16.Notification
     }
 
     public byte[] GetFrameBytes() {
-      var document = ToString();
-      return Encoding.UTF8.GetBytes(document);
+      return Encoding.UTF8.GetBytes(ToString());
     }
 
     public override string ToString() {
@@ -472,8 +471,7 @@ namespace Dratara.Infrastructure.Communication.MC16.Notification
     }
 
     public byte[] GetFrameBytes() {
-      string document = ToString();
-      return Encoding.UTF8.GetBytes(document);
+      return Encoding.UTF8.GetBytes(ToString());
     }
   }
 
